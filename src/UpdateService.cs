@@ -34,9 +34,9 @@ namespace TibianLauncher
             if (string.IsNullOrWhiteSpace(cfg.LauncherUpdateUrl)) return false;
             if (!Version.TryParse(cfg.LauncherVersion.Trim(), out Version latest)) return false;
             var cur = CurrentVersion;
-            // The revision part is dropped so a feed version like "1.2.3" compares equal to an
-            // assembly version of 1.2.3.0.
-            var curNorm = new Version(cur.Major, cur.Minor, cur.Build);
+            // When the feed gives no revision it is dropped here too, so a feed version like
+            // "1.2.3" compares equal to an assembly version of 1.2.3.0.
+            var curNorm = latest.Revision < 0 ? new Version(cur.Major, cur.Minor, cur.Build) : cur;
             return latest > curNorm;
         }
 

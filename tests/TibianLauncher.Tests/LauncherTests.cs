@@ -48,6 +48,7 @@ namespace TibianLauncher.Tests
         [Theory]
         [InlineData("1.0.1", "http://127.0.0.1/u.exe", true)]
         [InlineData(" 1.0.0 ", "http://127.0.0.1/u.exe", false)]
+        [InlineData("1.0.0.0", "http://127.0.0.1/u.exe", false)]
         [InlineData("1.0.x", "http://127.0.0.1/u.exe", false)]
         [InlineData("2.0", " ", false)]
         public void IsUpdateAvailableOnlyForANewerParsableVersionWithUrl(string version, string url, bool expected)
